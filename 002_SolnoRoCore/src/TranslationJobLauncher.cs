@@ -39,9 +39,17 @@ namespace SolnoRo.Core
                 arguments.Add(request.PaletteStatusPath);
             }
 
+            return BuildStartInfo(request.TranslatorBatch, arguments);
+        }
+
+        /// <summary>
+        /// The same call for any arguments of the translator batch.
+        /// </summary>
+        public static ProcessStartInfo BuildStartInfo(string translatorBatch, IEnumerable<string> arguments)
+        {
             // Each value is quoted and inner quotes doubled, e.g. a"b becomes "a""b".
-            var inner = QuoteValue(request.TranslatorBatch) + " " + string.Join(" ", QuoteAll(arguments));
-            var batchDir = Path.GetDirectoryName(request.TranslatorBatch);
+            var inner = QuoteValue(translatorBatch) + " " + string.Join(" ", QuoteAll(arguments));
+            var batchDir = Path.GetDirectoryName(translatorBatch);
             // The working directory is the parent of the batch's folder, e.g. C:\t\bin\run.bat
             // runs in C:\t; with no folder it stays unset.
             var workingDirectory = string.IsNullOrWhiteSpace(batchDir)

@@ -453,4 +453,19 @@ namespace SolnoRo.Config
                 : Path.Combine(configDataRoot, "user-info.json");
         }
     }
+
+    public static class PaletteStatusPathResolver
+    {
+        public static string Resolve()
+        {
+            var configDataRoot = RenletroRuntimePathResolver.ResolveConfigDataRoot();
+            if (string.IsNullOrWhiteSpace(configDataRoot))
+            {
+                configDataRoot = RenletroTranslatorRootResolver.Resolve();
+            }
+            return string.IsNullOrWhiteSpace(configDataRoot)
+                ? ""
+                : Path.Combine(configDataRoot, "palette-status.json");
+        }
+    }
 }

@@ -39,7 +39,7 @@ namespace SolnoRo.Palette
             Controls.Add(CreateLayout());
             // The box starts checked, and the update guard in SetApplyMode means construction
             // never raises ApplyModeChanged.
-            SetApplyMode(TranslationApplyMode.OriginalAuto);
+            SetApplyMode(TranslationApplyMode.OriginalLocation);
         }
 
         /// <summary>
@@ -51,8 +51,8 @@ namespace SolnoRo.Palette
             _updating = true;
             try
             {
-                // Any mode other than OriginalAuto leaves the box unchecked.
-                _autoOriginalCheckBox.Checked = mode == TranslationApplyMode.OriginalAuto;
+                // Any mode other than OriginalLocation leaves the box unchecked.
+                _autoOriginalCheckBox.Checked = mode == TranslationApplyMode.OriginalLocation;
             }
             finally
             {
@@ -105,9 +105,9 @@ namespace SolnoRo.Palette
             {
                 return;
             }
-            // Only two modes come out of the checkbox: checked means OriginalAuto, unchecked means
-            // NewLayout.
-            ApplyModeChanged?.Invoke(_autoOriginalCheckBox.Checked ? TranslationApplyMode.OriginalAuto : TranslationApplyMode.NewLayout);
+            // Only two modes come out of the checkbox: checked means OriginalLocation, unchecked
+            // means UserLocation.
+            ApplyModeChanged?.Invoke(_autoOriginalCheckBox.Checked ? TranslationApplyMode.OriginalLocation : TranslationApplyMode.UserLocation);
         }
     }
 }

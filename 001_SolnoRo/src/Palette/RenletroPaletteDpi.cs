@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -49,9 +50,16 @@ namespace SolnoRo.Palette
                 }
             }
 
-            if (control != null && control.DeviceDpi > 0)
+            try
             {
-                return control.DeviceDpi;
+                var deviceDpi = ReadDeviceDpi(control);
+                if (deviceDpi > 0)
+                {
+                    return deviceDpi;
+                }
+            }
+            catch (MissingMethodException)
+            {
             }
 
             try
@@ -70,6 +78,16 @@ namespace SolnoRo.Palette
             }
 
             return 96;
+        }
+
+        /// <summary>
+        /// Kept apart because Mono's WinForms has no DeviceDpi: this method then fails to compile
+        /// and GetDpi drops to the next step.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control)
+        {
+            return control != null ? control.DeviceDpi : 0;
         }
 
         /// <summary>

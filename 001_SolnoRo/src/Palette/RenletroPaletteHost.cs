@@ -243,7 +243,7 @@ namespace SolnoRo.Palette
                 return;
             }
 
-            SetStatus(mode == TranslationApplyMode.ClickLocation
+            SetStatus(mode == TranslationApplyMode.UserLocation
                 ? "已设置：翻译完成后自动指定位置"
                 : "已设置：翻译完成后原位自动应用");
         }

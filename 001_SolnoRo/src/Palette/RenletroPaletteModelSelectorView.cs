@@ -21,9 +21,13 @@ namespace SolnoRo.Palette
         /// </summary>
         public static Image Load(TranslatorModelOption option)
         {
+            return LoadCopy(ResolveAssetPath(option));
+        }
+
+        internal static Image LoadCopy(string path)
+        {
             try
             {
-                string path = ResolveAssetPath(option);
                 if (!File.Exists(path)) return null;
                 // A GDI+ Bitmap opened from a path keeps the file locked while it lives, so the
                 // file-backed bitmap is disposed right away and only an in-memory copy is
@@ -191,6 +195,7 @@ namespace SolnoRo.Palette
 
         public event Action<TranslatorModelCatalog> ModelChanged;
         public event Action<string> ModelCommitFailed;
+        public event Action<string> StatusChanged;
 
         public RenletroPaletteModelSelectorView(RenletroModelService service, TranslatorModelCatalog catalog)
         {
@@ -270,6 +275,7 @@ namespace SolnoRo.Palette
                 ForeColor = RenletroPaletteTheme.TextSecondary,
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft
             };
+            _statusLabel.TextChanged += (sender, args) => StatusChanged?.Invoke(_statusLabel.Text);
             root.Controls.Add(_statusLabel, 0, 2);
 
             Controls.Add(root);
@@ -320,6 +326,15 @@ namespace SolnoRo.Palette
                     string.Equals(_pendingModel, button.Tag as string ?? "", StringComparison.Ordinal),
                     _lightTheme);
             }
+        }
+
+        /// <summary>
+        /// Cards and icons are sized for the DPI when they are made, so they are made again.
+        /// </summary>
+        public void UpdateDpi()
+        {
+            if (_catalog != null)
+                RenderCatalog();
         }
 
         public void SetCatalog(TranslatorModelCatalog catalog)

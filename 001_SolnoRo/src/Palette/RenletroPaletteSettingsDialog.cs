@@ -37,7 +37,7 @@ namespace SolnoRo.Palette
 
         private readonly RenletroPaletteSettingsController _settingsController;
         private readonly RenletroPaletteSettingsState _initialState;
-        private readonly RenletroPaletteModelDropdownView _modelView;
+        private readonly RenletroPaletteModelSelectorView _modelView;
 
         private Control _settingsPanel;
         private readonly ComboBox _targetLanguage;
@@ -88,7 +88,7 @@ namespace SolnoRo.Palette
                 true);
             UpdateStyles();
 
-            _modelView = new RenletroPaletteModelDropdownView(
+            _modelView = new RenletroPaletteModelSelectorView(
                 modelService,
                 _initialState.ModelCatalog);
             _modelView.ModelChanged += OnModelChanged;
@@ -120,7 +120,7 @@ namespace SolnoRo.Palette
                 AutoSize = true,
                 Text = "自动原位翻译",
                 Checked = _initialState.ApplyMode ==
-                    TranslationApplyMode.OriginalInPlace
+                    TranslationApplyMode.OriginalLocation
             };
 
             _modelView.TabIndex = 0;
@@ -144,7 +144,8 @@ namespace SolnoRo.Palette
             FormClosed += delegate { RenletroPaletteTheme.ThemeChanged -= OnThemeChanged; };
             // Cached language icons are owned by this form and disposed here.
             FormClosed += delegate { DisposeLanguageIcons(); };
-            DpiChanged += OnDialogDpiChanged;
+            // Mono's WinForms has no DpiChanged, and the method that names it fails to compile there.
+            try { SubscribeDpiChanged(); } catch (TypeLoadException) { }
             // DPI metrics are applied after Shown, via BeginInvoke, because they need created
             // handles and the real DeviceDpi; at construction time the handles don't exist yet.
             Shown += delegate
@@ -602,7 +603,7 @@ namespace SolnoRo.Palette
             {
                 return;
             }
-            var dpi = _targetLanguage.DeviceDpi;
+            var dpi = RenletroPaletteDpi.GetDpi(_targetLanguage);
             var itemHeight = RenletroPaletteDpi.ScaleAtDpi(dpi, LanguageItemHeight96);
             _targetLanguage.ItemHeight = itemHeight;
             var hostPadding = RenletroPaletteDpi.ScaleAtDpi(dpi, 4);
@@ -654,10 +655,15 @@ namespace SolnoRo.Palette
         private static void ConfigureLanguageDropDown(ComboBox combo)
         {
             if (combo == null || !combo.IsHandleCreated) return;
-            var dpi = combo.DeviceDpi;
+            var dpi = RenletroPaletteDpi.GetDpi(combo);
             var minimumWidth = RenletroPaletteDpi.ScaleAtDpi(dpi, 160);
             // The list is at least 160 logical px wide, even when the combo is narrower.
             combo.DropDownWidth = Math.Max(combo.Width, minimumWidth);
+        }
+
+        private void SubscribeDpiChanged()
+        {
+            DpiChanged += OnDialogDpiChanged;
         }
 
         private void OnDialogDpiChanged(object sender, DpiChangedEventArgs e)
@@ -728,8 +734,8 @@ namespace SolnoRo.Palette
             // ModelChanged from applying twice.
             if (_pendingTranslationSettings == null) return;
             var mode = _autoOriginal.Checked
-                ? TranslationApplyMode.OriginalInPlace
-                : TranslationApplyMode.Manual;
+                ? TranslationApplyMode.OriginalLocation
+                : TranslationApplyMode.UserLocation;
             if (!_settingsController.SetTranslationAndApplyMode(
                 _pendingTranslationSettings,
                 mode))
@@ -795,7 +801,7 @@ namespace SolnoRo.Palette
                     BeginInvoke(new Action(delegate { OnSettingsStateChanged(state); }));
                     return;
                 }
-                _autoOriginal.Checked = state.ApplyMode == TranslationApplyMode.OriginalInPlace;
+                _autoOriginal.Checked = state.ApplyMode == TranslationApplyMode.OriginalLocation;
                 _modelView.SetCatalog(state.ModelCatalog);
             }
             catch (InvalidOperationException) { }
@@ -813,7 +819,7 @@ namespace SolnoRo.Palette
             _rootLayout?.PerformLayout();
 
             var workingArea = Screen.FromControl(this).WorkingArea;
-            var dpi = Math.Max(96, DeviceDpi);
+            var dpi = Math.Max(96, RenletroPaletteDpi.GetDpi(this));
             // The non-client sizes are the border and caption, measured from the live window,
             // because ClientSize excludes them while MinimumSize includes them.
             var nonClientWidth = Math.Max(0, Width - ClientSize.Width);
@@ -848,7 +854,7 @@ namespace SolnoRo.Palette
         {
             if (IsDisposed) return;
             var workingArea = Screen.FromControl(this).WorkingArea;
-            var dpi = Math.Max(96, DeviceDpi);
+            var dpi = Math.Max(96, RenletroPaletteDpi.GetDpi(this));
             var nonClientWidth = Math.Max(0, Width - ClientSize.Width);
             var nonClientHeight = Math.Max(0, Height - ClientSize.Height);
             var screenMargin = RenletroPaletteDpi.ScaleAtDpi(dpi, 16);
