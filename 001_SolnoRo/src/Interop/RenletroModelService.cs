@@ -40,7 +40,7 @@ namespace SolnoRo.Interop
             return _command.Start(error =>
             {
                 TranslatorModelCatalog catalog = ModelInfoPathResolver.Read();
-                done?.Invoke(catalog, !string.IsNullOrWhiteSpace(error) ? error : catalog == null ? "模型列表读取失败" : catalog.Error);
+                done?.Invoke(catalog, !string.IsNullOrWhiteSpace(error) ? error : catalog == null ? "模型列表读取失败" : catalog.Error ?? "");
             }, arguments);
         }
     }
