@@ -57,6 +57,7 @@ namespace SolnoRo.Palette
         private Button _saveButton;
         private Button _cancelButton;
         private TranslationSettings _pendingTranslationSettings;
+        private TranslationApplyMode _pendingApplyMode;
         private bool _waitingForModelCommit;
         private bool _initialSizeApplied;
 
@@ -707,6 +708,11 @@ namespace SolnoRo.Palette
                 ? "translated_only"
                 : "bilingual";
             _pendingTranslationSettings = translation;
+            // Staged with the rest: a model commit's state change resets the box before the
+            // commit ends.
+            _pendingApplyMode = _autoOriginal.Checked
+                ? TranslationApplyMode.OriginalLocation
+                : TranslationApplyMode.UserLocation;
 
             // With a pending model change, the save finishes in OnModelChanged or is unwound in
             // OnModelCommitFailed. Buttons stay disabled meanwhile so it can't be re-entered.
@@ -733,9 +739,7 @@ namespace SolnoRo.Palette
             // Null means nothing was staged or it was already applied; this stops a second
             // ModelChanged from applying twice.
             if (_pendingTranslationSettings == null) return;
-            var mode = _autoOriginal.Checked
-                ? TranslationApplyMode.OriginalLocation
-                : TranslationApplyMode.UserLocation;
+            var mode = _pendingApplyMode;
             if (!_settingsController.SetTranslationAndApplyMode(
                 _pendingTranslationSettings,
                 mode))
