@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return document;
         }
 
-        public IEnumerable<Document> OpenDocuments { get { return _documents; } }
+        internal IEnumerable<Document> OpenDocuments { get { return _documents; } }
     }
 
     public sealed class Document

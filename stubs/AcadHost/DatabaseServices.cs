@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal DBObject Target { get; }
-        public bool IsNull { get { return Target == null; } }
     }
 
     public struct Handle
@@ -48,11 +47,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d MaxPoint { get; }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         public ObjectId ObjectId { get { return new ObjectId(this); } }
         public Handle Handle { get; internal set; }
-        public void Dispose() { }
     }
 
     public abstract class Entity : DBObject
