@@ -36,7 +36,9 @@ namespace SolnoRo.Palette
             // The path is shortened to the label's width, so it is shortened again when that changes.
             _documentLabel.Resize += delegate { SetDocumentName(_documentName); };
             _modelButton = CreateButton("服务端默认模型", "model", false);
+            _modelButton.Dock = DockStyle.None;
             _modelButton.AutoSize = true;
+            _modelButton.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             _translationLabel = CreateLabel("", true);
             _statusLabel = CreateLabel("等待翻译任务", false);
             _summaryLabel = CreateLabel("", true);
