@@ -58,9 +58,11 @@ namespace Autodesk.AutoCAD.EditorInput
             System.Console.WriteLine(options.Message);
             string[] parts = (HostProgram.ReadPromptLine() ?? "").Split(',');
             var values = new double[3];
-            for (int i = 0; i < parts.Length && i < 3; i++)
+            if (parts.Length < 2 || parts.Length > 3)
+                return new PromptPointResult(PromptStatus.Cancel, new Point3d());
+            for (int i = 0; i < parts.Length; i++)
             {
-                if (!double.TryParse(parts[i].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out values[i]) || parts.Length < 2)
+                if (!double.TryParse(parts[i].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out values[i]))
                     return new PromptPointResult(PromptStatus.Cancel, new Point3d());
             }
             return new PromptPointResult(PromptStatus.OK, new Point3d(values[0], values[1], values[2]));

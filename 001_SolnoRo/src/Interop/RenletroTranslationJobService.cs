@@ -23,9 +23,12 @@ namespace SolnoRo.Interop
         private DateTime _deadlineUtc;
         private string _statusPath = "";
         private Action<string> _status;
-        private TranslationTaskSettings _jobSettings;
         private string _latestResultPath = "";
-        private TranslationApplyMode _latestApplyMode;
+        /// <summary>
+        /// The apply mode of the running or last job; Start clears the latest result, so it is
+        /// always the latest result's own.
+        /// </summary>
+        private TranslationApplyMode _applyMode;
 
         public event Action<bool> ApplyLatestAvailabilityChanged;
 
@@ -95,7 +98,7 @@ namespace SolnoRo.Interop
 
             _status = status;
             _statusPath = request.StatusPath;
-            _jobSettings = jobSettings;
+            _applyMode = jobSettings.ApplyMode;
             // A new job replaces the latest result.
             _latestResultPath = "";
             _deadlineUtc = DateTime.UtcNow.AddSeconds(TranslationJobTimeout.FromEnvironment());
@@ -114,7 +117,7 @@ namespace SolnoRo.Interop
                 return;
             }
             List<TranslationWriteItem> plan = TranslationWritePlan.Build(result);
-            if (!TranslationApplyModeParser.IsAutomatic(_latestApplyMode) &&
+            if (!TranslationApplyModeParser.IsAutomatic(_applyMode) &&
                 AcadTranslationWriter.Check(document, result, plan) == AcadTranslationWriteStatus.Written)
             {
                 PromptPointResult point = document.Editor.GetPoint(new PromptPointOptions("\n指定译文插入点："));
@@ -202,7 +205,6 @@ namespace SolnoRo.Interop
             }
 
             _latestResultPath = outputPath;
-            _latestApplyMode = _jobSettings.ApplyMode;
             RefreshApplyLatestAvailability(document);
             // Applied as the palette's apply button does, so it runs as a command of that drawing.
             if (document != null && TranslationDocumentMatcher.Matches(AcadDocumentPathResolver.Resolve(document), result.DwgName, result.DwgDir))
