@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD;
 using SolnoRo.Config;
 using SolnoRo.Core;
+using SolnoRo.Palette;
 using Xunit;
 
 namespace SolnoRo.Tests
@@ -73,7 +74,7 @@ namespace SolnoRo.Tests
         }
 
         [Fact]
-        public void TranslationIsRefusedUnpaidAndWrittenOnceABalanceIsSet()
+        public void TranslationIsRefusedUnpaidThenWrittenOnceABalanceIsSetAndBothRunsAreListed()
         {
             Ui.Run(() =>
             {
@@ -94,6 +95,12 @@ namespace SolnoRo.Tests
                 Assert.True(TranslationHistoryReader.Read(history, 5)[0].Ok);
                 Ui.Pump(() => Texts().Any(t => t.EndsWith("额度：967字", StringComparison.Ordinal)), 30, "账户额度");
                 Assert.False(Controls().OfType<Button>().Single(b => (string)b.Tag == "apply").Enabled);
+
+                Ui.Pump(() => HistoryRows().Length == 2, 30, "翻译记录");
+                Assert.Contains("  成功  ", HistoryRows()[0]);
+                Assert.EndsWith("余额不足", HistoryRows()[1], StringComparison.Ordinal);
+                HostProgram.Execute("OPEN " + _session.OtherDrawing);
+                Assert.Equal(new[] { "暂无翻译记录" }, HistoryRows());
             });
         }
 
@@ -175,6 +182,13 @@ namespace SolnoRo.Tests
         private static IEnumerable<Control> Controls()
         {
             return Ui.All(Palette());
+        }
+
+        /// <summary>The rows of the palette's history list, as they are drawn.</summary>
+        private static string[] HistoryRows()
+        {
+            ListBox list = Ui.All(Controls().OfType<RenletroPaletteControl>().Single().HistoryView).OfType<ListBox>().Single();
+            return list.Items.Cast<object>().Select(item => (string)item.GetType().GetProperty("Text").GetValue(item)).ToArray();
         }
 
         private static string[] Texts()

@@ -47,16 +47,16 @@ namespace SolnoRo.Tests
                 {
                     var dialog = new RenletroPaletteSettingsDialog(service, controller);
                     dialog.Show();
-                    Ui.Pump(() => Ui.All(dialog).OfType<Button>().Any(b => (string)b.Tag == "kimi-k2"), 30, "模型列表");
-                    Ui.All(dialog).OfType<Button>().Single(b => (string)b.Tag == "kimi-k2").PerformClick();
+                    Ui.Pump(() => Ui.All(dialog).OfType<Button>().Any(b => (string)b.Tag == "glm-4-flash"), 30, "模型列表");
+                    Ui.All(dialog).OfType<Button>().Single(b => (string)b.Tag == "glm-4-flash").PerformClick();
                     Ui.All(dialog).OfType<CheckBox>().Single().Checked = false;
                     Ui.All(dialog).OfType<Button>().Single(b => b.Text == "确定").PerformClick();
                     Ui.Pump(() => dialog.IsDisposed, 30, "保存设置");
                 });
-                Assert.Equal("kimi-k2", controller.State.ModelCatalog.SelectedModel);
+                Assert.Equal("glm-4-flash", controller.State.ModelCatalog.SelectedModel);
                 Assert.Equal(TranslationApplyMode.UserLocation, controller.State.ApplyMode);
                 string settings = File.ReadAllText(Path.Combine(runtime.Data, "settings.json"));
-                Assert.Contains("\"selected_model\":\"kimi-k2\"", settings);
+                Assert.Contains("\"selected_model\":\"glm-4-flash\"", settings);
                 Assert.Contains("\"apply_mode\":\"user_location\"", settings);
             }
         }

@@ -26,7 +26,6 @@ LOG_ROOT = os.path.join(
 MODELS = [
     ("qwen-mt-plus", "通义千问 MT Plus", "通用翻译，均衡之选", "1"),
     ("glm-4-flash", "GLM-4 Flash", "速度快，费用低", "0.5"),
-    ("kimi-k2", "Kimi K2", "长文本理解较好", "2"),
     ("ds-r1", "DeepSeek R1", "推理模型，质量高，费用高", "12"),
 ]
 DEFAULT_MODEL = "qwen-mt-plus"
