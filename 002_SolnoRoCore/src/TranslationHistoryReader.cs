@@ -29,11 +29,11 @@ namespace SolnoRo.Core
             }
             catch (IOException)
             {
-                return records;
+                // What was read before the error is still returned, newest first and capped.
             }
             catch (UnauthorizedAccessException)
             {
-                return records;
+                // As for an I/O error.
             }
 
             // Lines are appended oldest first, so reversing puts the latest record at index 0

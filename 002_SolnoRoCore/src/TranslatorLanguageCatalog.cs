@@ -13,6 +13,13 @@ namespace SolnoRo.Core
         [DataMember(Name = "display_name", Order = 2)] public string DisplayName { get; set; } = "";
         [DataMember(Name = "direction", Order = 3)] public string Direction { get; set; } = "ltr";
         [DataMember(Name = "supports_target", Order = 5)] public bool SupportsTarget { get; set; } = true;
+
+        // The serializer skips initialisers, so an entry without supports_target would read false.
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            SupportsTarget = true;
+        }
     }
 
     [DataContract]

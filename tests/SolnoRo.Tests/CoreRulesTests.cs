@@ -187,7 +187,7 @@ namespace SolnoRo.Tests
             var languages = TranslatorLanguageCatalogReader.ReadTargetLanguages(Write("languages.json", "{'languages':[" +
                 "{'code':'ja','display_name':'日语','direction':'ltr','supports_target':true}," +
                 "{'code':'de','display_name':'德语','supports_target':false},{'code':'  ','supports_target':true}," +
-                "{'code':' ar ','display_name':' ','direction':'','supports_target':true}]}"));
+                "{'code':' ar ','display_name':' ','direction':''}]}"));
             Assert.Equal(new[] { "ja|日语|ltr", "ar|ar|ltr" }, languages.Select(l => l.Code + "|" + l.DisplayName + "|" + l.Direction));
 
             var unusable = Write("unusable.json", "{'languages':[{'code':'de','supports_target':false}]}");

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -14,13 +15,14 @@ namespace SolnoRo.Tests
         [Fact]
         public void SettingsAreSavedAndAFailedSaveKeepsTheState()
         {
-            using (var runtime = new TestRuntime("exit 0"))
+            using (var runtime = new TestRuntime("exit 0", flat: true))
             {
                 var controller = new RenletroPaletteSettingsController();
                 int changes = 0;
                 controller.StateChanged += state => changes++;
                 var settings = new TranslationSettings { TargetLanguage = "JA", OutputMode = "TRANSLATED_ONLY", LineSpacingFactor = 1.2 };
                 Assert.True(controller.SetTranslationAndApplyMode(settings, TranslationApplyMode.UserLocation));
+                Assert.True(File.Exists(Path.Combine(runtime.Data, "settings.json")));
 
                 RenletroPaletteSettingsState reloaded = new RenletroPaletteSettingsController().State;
                 Assert.Equal("ja", reloaded.Translation.TargetLanguage);
@@ -42,12 +44,16 @@ namespace SolnoRo.Tests
             using (var runtime = new TestRuntime())
             using (var service = new RenletroModelService())
             {
+                File.WriteAllText(Path.Combine(runtime.Data, "settings.json"), "{\"selected_model\":\"ds-r1\"}");
                 var controller = new RenletroPaletteSettingsController();
                 Ui.Run(() =>
                 {
                     var dialog = new RenletroPaletteSettingsDialog(service, controller);
                     dialog.Show();
                     Ui.Pump(() => Ui.All(dialog).OfType<Button>().Any(b => (string)b.Tag == "glm-4-flash"), 30, "模型列表");
+                    // The catalog came with the dialog's own refresh, and the saved model is marked.
+                    Assert.StartsWith("✓", Ui.All(dialog).OfType<Button>().Single(b => (string)b.Tag == "ds-r1").Text);
+                    Assert.Equal(Color.FromArgb(245, 245, 245), Ui.All(dialog).OfType<Button>().Single(b => b.Text == "取消").BackColor);
                     Ui.All(dialog).OfType<Button>().Single(b => (string)b.Tag == "glm-4-flash").PerformClick();
                     Ui.All(dialog).OfType<CheckBox>().Single().Checked = false;
                     Ui.All(dialog).OfType<Button>().Single(b => b.Text == "确定").PerformClick();
@@ -113,6 +119,27 @@ namespace SolnoRo.Tests
                         Assert.Contains("退出码 3", failure);
                         Assert.Equal(failure, status);
                         Assert.True(view.HasPendingChanges);
+                    }
+                });
+            }
+        }
+
+        [Fact]
+        public void ModelViewOpenedDuringARefreshMarksTheSavedModel()
+        {
+            using (var runtime = new TestRuntime())
+            using (var service = new RenletroModelService())
+            {
+                File.WriteAllText(Path.Combine(runtime.Data, "settings.json"), "{\"selected_model\":\"ds-r1\"}");
+                Assert.True(service.RequestRefresh((catalog, error) => { }));
+                Ui.Run(() =>
+                {
+                    using (var view = new RenletroPaletteModelSelectorView(service, null))
+                    {
+                        view.CreateControl();
+                        Ui.Pump(() => Ui.All(view).OfType<Button>().Any(b => (string)b.Tag == "ds-r1"), 30, "模型列表");
+                        Assert.StartsWith("✓", Ui.All(view).OfType<Button>().Single(b => (string)b.Tag == "ds-r1").Text);
+                        Assert.False(view.HasPendingChanges);
                     }
                 });
             }

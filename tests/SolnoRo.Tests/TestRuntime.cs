@@ -16,7 +16,7 @@ namespace SolnoRo.Tests
     /// <summary>
     /// A translator runtime of a test's own (app folder, data folder), which the plug-in's
     /// py_app_path.txt points at while the test runs: the translator stand-in, or a batch of the
-    /// test's own when a batch line is given.
+    /// test's own when a batch line is given. A flat runtime holds the app folder without "app".
     /// </summary>
     internal sealed class TestRuntime : IDisposable
     {
@@ -30,10 +30,10 @@ namespace SolnoRo.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        public TestRuntime(string batchLine = null)
+        public TestRuntime(string batchLine = null, bool flat = false)
         {
             Root = Path.Combine(Path.GetTempPath(), "solnoro-test-" + Guid.NewGuid().ToString("N"));
-            AppDir = Path.Combine(Root, "app", "renletro_acad_tran");
+            AppDir = flat ? Path.Combine(Root, "renletro_acad_tran") : Path.Combine(Root, "app", "renletro_acad_tran");
             Data = Path.Combine(Root, "data");
             Directory.CreateDirectory(AppDir);
             Directory.CreateDirectory(Data);

@@ -291,8 +291,9 @@ namespace SolnoRo.Config
         }
 
         /// <summary>
-        /// Always uses the grandparent of the app path, without the "app" check in
-        /// ResolveRuntimeRoot; C:\rt\renletro_acad_tran gives C:\data's parent C:\ plus "data".
+        /// The data folder sits in the runtime root, with the same "app" check as
+        /// ResolveRuntimeRoot: C:\rt\app\renletro_acad_tran and C:\rt\renletro_acad_tran both
+        /// give C:\rt\data.
         /// </summary>
         public static string ResolveConfigDataRoot()
         {
@@ -306,7 +307,9 @@ namespace SolnoRo.Config
             {
                 return "";
             }
-            var runtimeRoot = Directory.GetParent(appDirectory.FullName);
+            var runtimeRoot = string.Equals(appDirectory.Name, "app", StringComparison.OrdinalIgnoreCase)
+                ? Directory.GetParent(appDirectory.FullName)
+                : appDirectory;
             return runtimeRoot != null
                 ? Path.Combine(runtimeRoot.FullName, "data")
                 : "";

@@ -300,6 +300,8 @@ namespace SolnoRo.Palette
             ForeColor = RenletroPaletteTheme.TextPrimary;
             _modelsPanel.BackColor = RenletroPaletteTheme.Surface;
             _statusLabel.ForeColor = RenletroPaletteTheme.TextSecondary;
+            _refreshButton.ResetBackColor();
+            _refreshButton.ResetForeColor();
             ApplyCardTheme();
         }
 
@@ -418,6 +420,9 @@ namespace SolnoRo.Palette
                 _catalogWaitTimer.Stop();
                 _busy = false;
                 _refreshButton.Enabled = true;
+                // With no pick of the user's own, the cards show the saved selection.
+                if (!HasPendingChanges)
+                    _pendingModel = catalog.SelectedModel ?? "";
                 _catalog = catalog;
                 RenderCatalog();
                 _statusLabel.Text = "已加载模型列表。";
@@ -503,7 +508,11 @@ namespace SolnoRo.Palette
                 _busy = false;
                 _refreshButton.Enabled = true;
                 if (catalog != null)
+                {
+                    if (!HasPendingChanges)
+                        _pendingModel = catalog.SelectedModel ?? "";
                     _catalog = catalog;
+                }
 
                 if (!string.IsNullOrWhiteSpace(error))
                 {
@@ -545,9 +554,11 @@ namespace SolnoRo.Palette
             _modelsPanel.SuspendLayout();
             try
             {
-                // Buttons are removed before their icons are disposed, so no visible button paints
-                // with a disposed image.
-                _modelsPanel.Controls.Clear();
+                // Buttons are disposed, which removes them, before their icons are disposed, so no
+                // visible button paints with a disposed image.
+                _toolTip.RemoveAll();
+                while (_modelsPanel.Controls.Count > 0)
+                    _modelsPanel.Controls[0].Dispose();
                 DisposeIcons();
                 _modelsPanel.RowStyles.Clear();
                 // Resetting rows lets AddModelButton count from zero again.
@@ -646,6 +657,7 @@ namespace SolnoRo.Palette
             if (disposing)
             {
                 _catalogWaitTimer?.Stop();
+                _toolTip.Dispose();
                 DisposeIcons();
             }
             base.Dispose(disposing);

@@ -6,8 +6,8 @@ namespace SolnoRo.Palette
     internal static class RenletroPaletteSettingsTheme
     {
         /// <summary>
-        /// Recolours the whole control tree in place, recursing into every child, so nested panels
-        /// get the same light or dark colours as the root.
+        /// Recolours the whole control tree in place, recursing into every child but inputs and
+        /// buttons, so nested panels get the same light or dark colours as the root.
         /// </summary>
         public static void Apply(Control root, bool lightTheme)
         {
@@ -36,9 +36,10 @@ namespace SolnoRo.Palette
                     buttonControl.FlatStyle = FlatStyle.Flat;
                     buttonControl.FlatAppearance.BorderColor = lightTheme ? Color.FromArgb(165, 165, 165) : RenletroPaletteTheme.Border;
                 }
-                // Recursion runs after the child is styled, so grandchildren are coloured from the
-                // same flag regardless of what the child became.
-                Apply(child, lightTheme);
+                // Recursion would colour an input or button again as a plain root, so only other
+                // children are recursed into; their children get colours from the same flag.
+                if (!input && !button)
+                    Apply(child, lightTheme);
             }
         }
     }

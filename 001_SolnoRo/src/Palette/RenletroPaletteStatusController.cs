@@ -140,7 +140,7 @@ namespace SolnoRo.Palette
                 return;
             // The pair of task id and count makes this fire once per completed task, and again
             // only if that task's count changes.
-            if (string.Equals(_lastQuotaTaskId, state.TaskId, StringComparison.Ordinal) && _lastAvailableChars == state.AvailableChars)
+            if (string.Equals(_lastQuotaTaskId, state.TaskId ?? "", StringComparison.Ordinal) && _lastAvailableChars == state.AvailableChars)
                 return;
 
             _lastQuotaTaskId = state.TaskId ?? "";

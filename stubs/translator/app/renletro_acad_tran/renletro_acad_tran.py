@@ -18,7 +18,8 @@ import time
 from datetime import datetime
 
 APP_DIR = os.path.dirname(os.path.abspath(__file__))
-DATA = os.path.join(os.path.dirname(os.path.dirname(APP_DIR)), "data")
+ROOT = os.path.dirname(APP_DIR)
+DATA = os.path.join(os.path.dirname(ROOT) if os.path.basename(ROOT).lower() == "app" else ROOT, "data")
 LOG_ROOT = os.path.join(
     os.environ.get("LOCALAPPDATA") or os.environ.get("XDG_DATA_HOME")
     or os.path.expanduser("~/.local/share"), "RENLETRO", "SolnoRo")
