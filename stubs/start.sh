@@ -4,8 +4,8 @@
 # keeps its data in stubs/translator/data.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-dotnet build "$root/001_SolnoRo/SolnoRo.csproj" -c Release -v q -nologo >&2
-plugin="$root/001_SolnoRo/bin/Release/net48"
+dotnet build "$root/SolnoRo/SolnoRo.csproj" -c Release -v q -nologo >&2
+plugin="$root/SolnoRo/bin/Release/net48"
 echo "$root/stubs/translator/app/renletro_acad_tran" > "$plugin/py_app_path.txt"
 mkdir -p "$root/.run"
 cp -n "$root"/stubs/drawings/*.dwg "$root/.run/"
