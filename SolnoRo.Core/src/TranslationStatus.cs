@@ -69,7 +69,7 @@ namespace SolnoRo.Core
                     };
                 }
             }
-            catch (Exception ex) when (ex is SerializationException || ex is IOException || ex is UnauthorizedAccessException || ex is System.Runtime.Serialization.InvalidDataContractException)
+            catch (Exception ex) when (ex is SerializationException || ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataContractException)
             {
                 return Fallback("状态文件读取失败: " + ex.Message);
             }

@@ -43,8 +43,7 @@ namespace SolnoRo.Core
                 using (FileStream stream = File.OpenRead(path))
                 {
                     var serializer = new DataContractJsonSerializer(typeof(TranslatorLanguageCatalogSnapshot));
-                    object raw = serializer.ReadObject(stream);
-                    TranslatorLanguageCatalogSnapshot snapshot = raw as TranslatorLanguageCatalogSnapshot;
+                    var snapshot = serializer.ReadObject(stream) as TranslatorLanguageCatalogSnapshot;
                     if (snapshot == null || snapshot.Languages == null) return null;
                     var languages = new List<TranslationLanguageOption>();
                     foreach (TranslatorLanguageCatalogItem item in snapshot.Languages)

@@ -46,8 +46,7 @@ namespace SolnoRo.Config
 
         public static string LoadSelectedModel()
         {
-            var payload = Load();
-            return (payload.SelectedModel ?? "").Trim();
+            return (Load().SelectedModel ?? "").Trim();
         }
 
         public static bool SaveTranslation(TranslationSettings settings)

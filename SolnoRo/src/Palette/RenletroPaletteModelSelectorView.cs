@@ -273,7 +273,7 @@ namespace SolnoRo.Palette
                 Dock = DockStyle.Fill,
                 Height = 28,
                 ForeColor = RenletroPaletteTheme.TextSecondary,
-                TextAlign = System.Drawing.ContentAlignment.MiddleLeft
+                TextAlign = ContentAlignment.MiddleLeft
             };
             _statusLabel.TextChanged += (sender, args) => StatusChanged?.Invoke(_statusLabel.Text);
             root.Controls.Add(_statusLabel, 0, 2);
@@ -592,7 +592,7 @@ namespace SolnoRo.Palette
                 Margin = new Padding(4),
                 MinimumSize = new Size(0, RenletroPaletteDpi.Scale(this, 104)),
                 Padding = new Padding(8),
-                TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+                TextAlign = ContentAlignment.MiddleLeft,
                 Tag = model,
                 TextImageRelation = TextImageRelation.ImageBeforeText,
                 UseCompatibleTextRendering = false
@@ -609,7 +609,7 @@ namespace SolnoRo.Palette
                 // since Button does not dispose its Image.
                 _icons.Add(icon);
                 button.Image = icon;
-                button.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
+                button.ImageAlign = ContentAlignment.MiddleLeft;
             }
 
             _toolTip.SetToolTip(button, RenletroPaletteModelCardStyle.GetTooltip(option));

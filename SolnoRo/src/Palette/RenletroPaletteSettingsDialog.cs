@@ -545,14 +545,13 @@ namespace SolnoRo.Palette
             using (var subtitleFont = RenletroPaletteTheme.CreateUiFont(8.25F, FontStyle.Regular))
             using (var titleBrush = new SolidBrush(Color.FromArgb(35, 35, 35)))
             using (var subtitleBrush = new SolidBrush(Color.FromArgb(95, 95, 95)))
-            using (var formatValue = new StringFormat
+            using (var format = new StringFormat
             {
                 Alignment = StringAlignment.Near,
                 LineAlignment = StringAlignment.Center,
                 Trimming = StringTrimming.EllipsisCharacter,
                 FormatFlags = StringFormatFlags.NoWrap
             })
-            using (var format = formatValue)
             {
                 e.Graphics.DrawString(option.DisplayName ?? option.Code, titleFont, titleBrush, titleRect, format);
                 // Right-to-left languages get an " · RTL" tag after the code in the subtitle.
@@ -739,10 +738,9 @@ namespace SolnoRo.Palette
             // Null means nothing was staged or it was already applied; this stops a second
             // ModelChanged from applying twice.
             if (_pendingTranslationSettings == null) return;
-            var mode = _pendingApplyMode;
             if (!_settingsController.SetTranslationAndApplyMode(
                 _pendingTranslationSettings,
-                mode))
+                _pendingApplyMode))
             {
                 // On failure the dialog stays open with the staged settings, so the user can
                 // retry.

@@ -145,9 +145,7 @@ namespace SolnoRo.Palette
 
             _lastQuotaTaskId = state.TaskId ?? "";
             _lastAvailableChars = state.AvailableChars;
-            Action<int> handler = AvailableCharsChanged;
-            if (handler != null)
-                handler(state.AvailableChars.Value);
+            AvailableCharsChanged?.Invoke(state.AvailableChars.Value);
         }
     }
 }
