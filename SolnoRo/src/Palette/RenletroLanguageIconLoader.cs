@@ -13,8 +13,8 @@ namespace SolnoRo.Palette
         public static Image Load(TranslationLanguageOption option)
         {
             string code = (option?.Code ?? "").Trim().ToLowerInvariant();
-            string directory = Path.GetDirectoryName(typeof(RenletroLanguageIconLoader).Assembly.Location) ?? "";
-            return code.Length == 0 ? null : RenletroPaletteModelIconLoader.LoadCopy(Path.Combine(directory, "Assets", "lang_" + code + ".png"));
+            string addInDirectory = Path.GetDirectoryName(typeof(RenletroLanguageIconLoader).Assembly.Location) ?? "";
+            return code.Length == 0 ? null : RenletroPaletteModelIconLoader.LoadCopy(Path.Combine(addInDirectory, "Assets", "lang_" + code + ".png"));
         }
     }
 }

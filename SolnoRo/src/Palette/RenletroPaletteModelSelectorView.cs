@@ -116,8 +116,8 @@ namespace SolnoRo.Palette
 
             // Assets are looked up in an Assets folder beside the add-in assembly, not beside the
             // host program.
-            string routeDir = Path.GetDirectoryName(typeof(RenletroPaletteModelIconLoader).Assembly.Location) ?? "";
-            return Path.Combine(routeDir, "Assets", fileName);
+            string addInDirectory = Path.GetDirectoryName(typeof(RenletroPaletteModelIconLoader).Assembly.Location) ?? "";
+            return Path.Combine(addInDirectory, "Assets", fileName);
         }
     }
 

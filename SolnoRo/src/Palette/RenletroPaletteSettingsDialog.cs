@@ -367,7 +367,7 @@ namespace SolnoRo.Palette
             int row)
         {
             control.Margin = new Padding(0, 2, 0, 2);
-            var lb = new Label
+            var caption = new Label
             {
                 Anchor = AnchorStyles.Left,
                 AutoSize = true,
@@ -375,7 +375,7 @@ namespace SolnoRo.Palette
                 TextAlign = ContentAlignment.MiddleLeft,
                 Text = label
             };
-            root.Controls.Add(lb, 0, row);
+            root.Controls.Add(caption, 0, row);
             root.Controls.Add(control, 1, row);
         }
 
