@@ -196,7 +196,7 @@ namespace SolnoRo.Config
             public string TargetLanguage { get; set; } = "en";
 
             [DataMember(Name = "output_mode", EmitDefaultValue = false)]
-            public string OutputMode { get; set; } = "bilingual";
+            public string OutputMode { get; set; } = TranslationSettings.BilingualOutputMode;
 
             [DataMember(Name = "line_spacing_factor", EmitDefaultValue = false)]
             public double? LineSpacingFactor { get; set; }

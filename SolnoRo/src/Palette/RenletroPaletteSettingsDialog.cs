@@ -446,7 +446,7 @@ namespace SolnoRo.Palette
                 Width = 220,
                 Items = { "原文 + 译文", "仅译文" },
                 SelectedIndex = TranslationSettings.NormalizeOutputMode(outputMode) ==
-                    "translated_only" ? 1 : 0
+                    TranslationSettings.TranslatedOnlyOutputMode ? 1 : 0
             };
         }
 
@@ -704,8 +704,8 @@ namespace SolnoRo.Palette
             translation.OriginalTextHeightScale = (double)_originalTextHeightScale.Value;
             translation.TranslationTextHeightScale = (double)_translationTextHeightScale.Value;
             translation.OutputMode = _outputMode.SelectedIndex == 1
-                ? "translated_only"
-                : "bilingual";
+                ? TranslationSettings.TranslatedOnlyOutputMode
+                : TranslationSettings.BilingualOutputMode;
             _pendingTranslationSettings = translation;
             // Staged with the rest: a model commit's state change resets the box before the
             // commit ends.
