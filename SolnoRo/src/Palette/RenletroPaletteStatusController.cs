@@ -13,7 +13,7 @@ namespace SolnoRo.Palette
     {
         private readonly RenletroPaletteControl _control;
         /// <summary>
-        /// The reader takes a five-second span, presumably used for its IsStale flag.
+        /// A status last updated more than five seconds ago reads as stale.
         /// </summary>
         private readonly TranslationStatusReader _reader = new TranslationStatusReader(TimeSpan.FromSeconds(5));
         private readonly Timer _timer;
